@@ -239,6 +239,7 @@ namespace Shipment
             this.textBoxQuantifier.Size = new System.Drawing.Size(83, 23);
             this.textBoxQuantifier.TabIndex = 29;
             this.textBoxQuantifier.Text = "1";
+            this.textBoxQuantifier.TextChanged += new System.EventHandler(this.textBoxQuantity_TextChanged);
             // 
             // labelInvoiceSlot
             // 
