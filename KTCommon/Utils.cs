@@ -79,10 +79,21 @@ namespace KTCommon
             OnControlThread(control, delegate { control.BackColor = color; });
         }
 
+        /// <summary>
+        /// Closes a form; a dialog through its DialogResult, which also closes one that has
+        /// another dialog open over it.
+        /// </summary>
         public static void CloseForm(Form form)
         {
-            if (form != null)
-                OnControlThread(form, delegate { form.Close(); });
+            if (form == null)
+                return;
+            OnControlThread(form, delegate
+            {
+                if (form.Modal)
+                    form.DialogResult = DialogResult.Cancel;
+                else
+                    form.Close();
+            });
         }
 
         /// <summary>

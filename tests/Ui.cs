@@ -31,41 +31,62 @@ namespace Shipment.Tests
     }
 
     /// <summary>
-    /// ShipmentForm as Program runs it, on a window thread of its own; the test works it from
-    /// outside as a user: text in its boxes, keys, scans and answers to its dialogs. A dialog that
-    /// the test does not wait for fails the test.
+    /// ShipmentForm as Program creates it, shown on the one window thread of the tests; the test
+    /// works it from outside as a user: text in its boxes, keys, scans and answers to its dialogs.
+    /// A message box that the test does not wait for fails the test.
     /// </summary>
     public sealed class Ui : IDisposable
     {
         private static readonly ScanInput scanner = new ScanInput();
+        private static readonly Control windowThread = StartWindowThread();
         private const int Timeout = 10000;
         public readonly ShipmentForm Form;
+        private readonly ManualResetEvent closed = new ManualResetEvent(false);
 
-        static Ui()
+        private static Control StartWindowThread()
         {
             Console.SetIn(scanner);
-        }
-
-        public Ui()
-        {
-            ShipmentForm created = null;
-            ManualResetEvent shown = new ManualResetEvent(false);
+            Control marshal = null;
+            ManualResetEvent started = new ManualResetEvent(false);
             Thread thread = new Thread(delegate()
             {
-                created = new ShipmentForm();
-                created.Shown += delegate { shown.Set(); };
-                Application.Run(created);
+                marshal = new Control();
+                marshal.CreateControl();
+                started.Set();
+                Application.Run();
             });
             thread.SetApartmentState(ApartmentState.STA);
             thread.IsBackground = true;
             thread.Start();
-            Assert.True(shown.WaitOne(Timeout), "the window did not open");
-            Form = created;
+            started.WaitOne();
+            return marshal;
+        }
+
+        /// <summary>
+        /// Opens the window; with signIn, waits until it has signed in: only then is scanning
+        /// started.
+        /// </summary>
+        public Ui(bool signIn = true)
+        {
+            Form = On(delegate
+            {
+                ShipmentForm form = new ShipmentForm();
+                form.Closed += delegate { closed.Set(); };
+                form.Show();
+                return form;
+            });
+            if (signIn)
+                WaitSignedIn();
+        }
+
+        public void WaitSignedIn()
+        {
+            WaitFor(() => Field(Form, "ScanAPI") != null && (bool)Field(Field(Form, "ScanAPI"), "scanning"), "signing in");
         }
 
         public T On<T>(Func<T> read)
         {
-            return (T)Form.Invoke(read);
+            return (T)windowThread.Invoke(read);
         }
 
         public Control Find(string name, Form form = null)
@@ -90,7 +111,34 @@ namespace Shipment.Tests
         public void Key(string name, Keys key, Form form = null)
         {
             MethodInfo onKeyDown = typeof(Control).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance);
-            Form.BeginInvoke((MethodInvoker)delegate { onKeyDown.Invoke(Find(name, form), new object[] { new KeyEventArgs(key) }); });
+            windowThread.BeginInvoke((MethodInvoker)delegate { onKeyDown.Invoke(Find(name, form), new object[] { new KeyEventArgs(key) }); });
+        }
+
+        /// <summary>
+        /// Clicks a button of a dialog and waits until the dialog has closed.
+        /// </summary>
+        public void Click(Form dialog, string button)
+        {
+            On(() => { ((Button)Find(button, dialog)).PerformClick(); return 0; });
+            Wait(() => !dialog.Visible, "closing " + dialog.Name, false);
+        }
+
+        public int Rows(Form dialog, string list)
+        {
+            return On(() => ((ListView)Find(list, dialog)).Items.Count);
+        }
+
+        public void Select(Form dialog, string list, int row)
+        {
+            On(() => ((ListView)Find(list, dialog)).Items[row].Selected = true);
+        }
+
+        /// <summary>
+        /// Waits until the program has ended: its window closed for good.
+        /// </summary>
+        public void WaitClosed()
+        {
+            Assert.True(closed.WaitOne(Timeout), "the program did not end");
         }
 
         public void Scan(string code)
@@ -98,22 +146,9 @@ namespace Shipment.Tests
             scanner.Lines.Add(code);
         }
 
-        /// <summary>
-        /// Waits until the form has signed in: only then is scanning started.
-        /// </summary>
-        public void WaitSignedIn()
-        {
-            WaitFor(() => (bool)Field(Field(Form, "ScanAPI"), "scanning"), "signing in");
-        }
-
         public void WaitFor(Func<bool> condition, string what)
         {
-            for (int waited = 0; !On(condition); waited += 50)
-            {
-                string[] open = Dialogs().Where(f => f.GetType().Name == "MessageBoxForm").Select(Describe).ToArray();
-                Assert.False(open.Length > 0 || waited > Timeout, "waiting for " + what + "; open: " + string.Join(" | ", Dialogs().Select(Describe)));
-                Thread.Sleep(50);
-            }
+            Wait(condition, what, true);
         }
 
         /// <summary>
@@ -122,7 +157,7 @@ namespace Shipment.Tests
         public Form Dialog(string words)
         {
             Form found = null;
-            WaitForDialog(() => (found = Dialogs().FirstOrDefault(f => Describe(f).Contains(words))) != null, words);
+            Wait(() => (found = Dialogs().FirstOrDefault(f => Describe(f).Contains(words))) != null, words, false);
             return found;
         }
 
@@ -132,43 +167,49 @@ namespace Shipment.Tests
         public void Answer(string words, DialogResult result = DialogResult.OK)
         {
             Form box = Dialog(words);
-            On(() => box.DialogResult = result);
-            WaitForDialog(() => !box.Visible, "closing " + words);
+            windowThread.BeginInvoke((MethodInvoker)delegate { box.DialogResult = result; });
+            Wait(() => !box.Visible, "closing " + words, false);
         }
 
         public void Dispose()
         {
+            if (Form.IsDisposed)
+                return;
             string[] left = On(() => Dialogs().Select(Describe).ToArray());
-            if (On(() => !Form.IsDisposed && Form.Visible))
-            {
-                foreach (Form dialog in On(() => Dialogs().ToArray()))
-                    On(() => dialog.DialogResult = DialogResult.Cancel);
-                Form.BeginInvoke((MethodInvoker)delegate { Form.Close(); });
-                Answer("Вы действительно желаете выйти?", DialogResult.Yes);
-            }
+            foreach (Form dialog in On(() => Dialogs().ToArray()))
+                On(() => dialog.DialogResult = DialogResult.Cancel);
+            windowThread.BeginInvoke((MethodInvoker)delegate { Form.Close(); });
+            Answer("Вы действительно желаете выйти?", DialogResult.Yes);
+            WaitClosed();
             Assert.True(left.Length == 0, "dialogs left open: " + string.Join(" | ", left));
         }
 
-        private void WaitForDialog(Func<bool> condition, string what)
+        /// <summary>
+        /// Waits for the condition; fails after the timeout or, where no message box is awaited,
+        /// as soon as one opens.
+        /// </summary>
+        private void Wait(Func<bool> condition, string what, bool failOnMessageBox)
         {
             for (int waited = 0; !On(condition); waited += 50)
             {
-                Assert.False(waited > Timeout, "waiting for " + what + "; open: " + string.Join(" | ", On(() => Dialogs().Select(Describe).ToArray())));
+                string[] open = On(() => Dialogs().Select(Describe).ToArray());
+                Assert.False(waited > Timeout || (failOnMessageBox && open.Any(d => d.StartsWith("MessageBoxForm"))),
+                    "waiting for " + what + "; open: " + string.Join(" | ", open));
                 Thread.Sleep(50);
             }
         }
 
         private System.Collections.Generic.IEnumerable<Form> Dialogs()
         {
-            return Application.OpenForms.Cast<Form>().Where(f => f != Form && f.Visible).ToArray();
+            return Application.OpenForms.Cast<Form>().Where(f => !(f is ShipmentForm) && f.Visible).ToArray();
         }
 
         /// <summary>
-        /// A dialog's name, caption and, for a message box, its text.
+        /// A dialog's type, caption and, for a message box, its text.
         /// </summary>
         private static string Describe(Form form)
         {
-            return form.Name + ": " + form.Text + ": " + Field(form, "msgbox_text");
+            return form.GetType().Name + ": " + form.Text + ": " + Field(form, "msgbox_text");
         }
 
         internal static object Field(object target, string name)
