@@ -119,17 +119,17 @@ namespace Shipment.Tests
             {
                 ui.Key("textBoxInvoiceNumber", Keys.F4);
                 Form list = ui.Dialog("Задания :: стр. 1");
-                Assert.Equal(3, ui.Rows(list, "listViewTasks"));
-                ui.Key("listViewTasks", Keys.Right, list);
+                Assert.Equal(3, ui.Rows(list, "listView"));
+                ui.Key("listView", Keys.Right, list);
                 ui.Dialog("Задания :: стр. 2");
-                Assert.Equal(1, ui.Rows(list, "listViewTasks"));
-                ui.Key("listViewTasks", Keys.Right, list);
-                ui.WaitFor(() => ui.Rows(list, "listViewTasks") == 0, "the empty page");
+                Assert.Equal(1, ui.Rows(list, "listView"));
+                ui.Key("listView", Keys.Right, list);
+                ui.WaitFor(() => ui.Rows(list, "listView") == 0, "the empty page");
                 Assert.Equal("Задания :: стр. 2", ui.On(() => list.Text));
-                ui.Key("listViewTasks", Keys.Left, list);
+                ui.Key("listView", Keys.Left, list);
                 ui.Dialog("Задания :: стр. 1");
-                ui.Select(list, "listViewTasks", 1);
-                ui.Key("listViewTasks", Keys.Return, list);
+                ui.Select(list, "listView", 1);
+                ui.Key("listView", Keys.Return, list);
                 ui.WaitFor(() => ui.Find("textBoxCode").Enabled, "the picked task's slots");
                 Assert.Equal("ООО \"Лютик\"", ui.Text("labelAccount"));
             }
@@ -149,9 +149,9 @@ namespace Shipment.Tests
                 ui.WaitFor(() => ui.Text("labelOffering") == "", "clearing the product");
                 ui.Type("textBoxCode", "2000000000015");
                 Form select = ui.Dialog("Выберите продукт");
-                Assert.Equal(2, ui.Rows(select, "listViewOfferings"));
-                ui.Select(select, "listViewOfferings", 1);
-                ui.Key("listViewOfferings", Keys.Return, select);
+                Assert.Equal(2, ui.Rows(select, "listView"));
+                ui.Select(select, "listView", 1);
+                ui.Key("listView", Keys.Return, select);
                 ui.WaitFor(() => ui.Text("labelOffering") == "Сок грушевый 1 л  [шт]", "the picked product");
             }
         }
@@ -217,14 +217,14 @@ namespace Shipment.Tests
             {
                 ui.Key("textBoxInvoiceNumber", Keys.F3);
                 Form list = ui.Dialog("Shipment :: стр. 1");
-                Assert.Equal(3, ui.Rows(list, "listViewOfferings"));
-                ui.Key("listViewOfferings", Keys.Right, list);
+                Assert.Equal(3, ui.Rows(list, "listView"));
+                ui.Key("listView", Keys.Right, list);
                 ui.Dialog("Shipment :: стр. 2");
-                Assert.Equal(1, ui.Rows(list, "listViewOfferings"));
-                ui.Key("listViewOfferings", Keys.F7, list);
+                Assert.Equal(1, ui.Rows(list, "listView"));
+                ui.Key("listView", Keys.F7, list);
                 ui.Answer("Отгружено успешно!");
                 Assert.True(server.Data.Tasks.Find(t => t.Number == "1002").Shipped);
-                ui.Key("listViewOfferings", Keys.Escape, list);
+                ui.Key("listView", Keys.Escape, list);
                 ui.WaitFor(() => !list.Visible, "closing the list");
             }
         }
@@ -236,7 +236,7 @@ namespace Shipment.Tests
             {
                 ui.Key("textBoxInvoiceNumber", Keys.F3);
                 Form list = ui.Dialog("Shipment :: стр. 1");
-                ui.Key("listViewOfferings", Keys.F5, list);
+                ui.Key("listView", Keys.F5, list);
                 Form editor = ui.Dialog("Молоко 1 л");
                 ui.On(() => ui.Find("textBoxCode", editor).Text = "4600000000999");
                 ui.Type("textBoxQuantifier", "12", editor);

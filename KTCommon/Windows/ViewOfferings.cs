@@ -12,7 +12,7 @@ namespace KTCommon.Windows
     /// A page of a task's products. F7 ships the task, F5 opens the chosen product's barcodes;
     /// the arrows right and left (or Page Down and Page Up) ask for the next and previous page.
     /// </summary>
-    public class ViewOfferings : System.Windows.Forms.Form
+    public class ViewOfferings : ListDialog
     {
         public delegate void OnPageChangeEventHandler(int pageNumber);
         public event OnPageChangeEventHandler OnPageChange;
@@ -20,12 +20,10 @@ namespace KTCommon.Windows
         // Raised with the chosen Offering as sender.
         public event EventHandler OnEditOfferingBarcodes;
 
-        private System.Windows.Forms.ListView listViewOfferings;
         private System.Windows.Forms.ColumnHeader columnName;
         private System.Windows.Forms.ColumnHeader columnUnit;
         private System.Windows.Forms.ColumnHeader columnTotalQuantity;
         private System.Windows.Forms.ColumnHeader columnOnSlot;
-        private System.Windows.Forms.Label labelHelp;
         private string caption;
         private int pageNumber = 1;
 
@@ -39,30 +37,19 @@ namespace KTCommon.Windows
         #region Windows Form Designer generated code
         private void InitializeComponent()
         {
-            this.listViewOfferings = new System.Windows.Forms.ListView();
             this.columnName = new System.Windows.Forms.ColumnHeader();
             this.columnUnit = new System.Windows.Forms.ColumnHeader();
             this.columnTotalQuantity = new System.Windows.Forms.ColumnHeader();
             this.columnOnSlot = new System.Windows.Forms.ColumnHeader();
-            this.labelHelp = new System.Windows.Forms.Label();
             this.SuspendLayout();
             // 
-            // listViewOfferings
+            // listView
             // 
-            this.listViewOfferings.Columns.AddRange(new System.Windows.Forms.ColumnHeader[] {
+            this.listView.Columns.AddRange(new System.Windows.Forms.ColumnHeader[] {
             this.columnName,
             this.columnUnit,
             this.columnTotalQuantity,
             this.columnOnSlot});
-            this.listViewOfferings.Dock = System.Windows.Forms.DockStyle.Fill;
-            this.listViewOfferings.Font = new System.Drawing.Font("Tahoma", 10F, System.Drawing.FontStyle.Bold);
-            this.listViewOfferings.FullRowSelect = true;
-            this.listViewOfferings.HideSelection = false;
-            this.listViewOfferings.MultiSelect = false;
-            this.listViewOfferings.Name = "listViewOfferings";
-            this.listViewOfferings.TabIndex = 1;
-            this.listViewOfferings.View = System.Windows.Forms.View.Details;
-            this.listViewOfferings.KeyDown += new System.Windows.Forms.KeyEventHandler(this.listViewOfferings_KeyDown);
             // 
             // columnName
             // 
@@ -86,21 +73,11 @@ namespace KTCommon.Windows
             // 
             // labelHelp
             // 
-            this.labelHelp.Dock = System.Windows.Forms.DockStyle.Bottom;
-            this.labelHelp.Name = "labelHelp";
-            this.labelHelp.Size = new System.Drawing.Size(638, 20);
             this.labelHelp.Text = "F5 - штрих-коды, F7 - отгрузка, ← → - страницы, Esc - выход";
             // 
             // ViewOfferings
             // 
-            this.ClientSize = new System.Drawing.Size(638, 455);
-            this.Controls.Add(this.listViewOfferings);
-            this.Controls.Add(this.labelHelp);
-            this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedDialog;
-            this.MaximizeBox = false;
-            this.MinimizeBox = false;
             this.Name = "ViewOfferings";
-            this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
             this.ResumeLayout(false);
         }
         #endregion
@@ -112,45 +89,21 @@ namespace KTCommon.Windows
         {
             pageNumber = page;
             Text = caption + " :: стр. " + pageNumber;
-            listViewOfferings.Items.Clear();
-            foreach (Offering offering in offerings)
-            {
-                ListViewItem item = new ListViewItem(new string[] { offering.Name, offering.Unit,
-                    offering.TotalQuantity.ToString(), offering.OnSlot.ToString() });
-                item.Tag = offering;
-                listViewOfferings.Items.Add(item);
-            }
-            if (listViewOfferings.Items.Count > 0)
-            {
-                listViewOfferings.Items[0].Selected = true;
-                listViewOfferings.Items[0].Focused = true;
-            }
+            ShowRows(offerings, offering => new string[] { offering.Name, offering.Unit,
+                offering.TotalQuantity.ToString(), offering.OnSlot.ToString() });
         }
 
-        private void listViewOfferings_KeyDown(object sender, KeyEventArgs e)
+        protected override void OnListKey(Keys key)
         {
-            switch (e.KeyCode)
-            {
-                case Keys.F5:
-                    if (listViewOfferings.SelectedItems.Count > 0 && OnEditOfferingBarcodes != null)
-                        OnEditOfferingBarcodes(listViewOfferings.SelectedItems[0].Tag, EventArgs.Empty);
-                    break;
+            if (key == Keys.F5 && Chosen != null && OnEditOfferingBarcodes != null)
+                OnEditOfferingBarcodes(Chosen, EventArgs.Empty);
 
-                case Keys.F7:
-                    if (OnExecute != null)
-                        OnExecute(this, EventArgs.Empty);
-                    break;
+            if (key == Keys.F7 && OnExecute != null)
+                OnExecute(this, EventArgs.Empty);
 
-                case Keys.Escape:
-                    Close();
-                    break;
-
-                default:
-                    int page = Paging.NewPage(e.KeyCode, pageNumber);
-                    if (page != pageNumber && OnPageChange != null)
-                        OnPageChange(page);
-                    break;
-            }
+            int page = NewPage(key, pageNumber);
+            if (page != pageNumber && OnPageChange != null)
+                OnPageChange(page);
         }
     }
 }
