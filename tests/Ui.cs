@@ -205,7 +205,8 @@ namespace Shipment.Tests
         }
 
         /// <summary>
-        /// A dialog's type, caption and, for a message box, its text.
+        /// A dialog's type, caption and, for a message box, its text (which Mono's MessageBoxForm
+        /// keeps in msgbox_text).
         /// </summary>
         private static string Describe(Form form)
         {
