@@ -52,6 +52,9 @@ namespace Shipment.Tests
             {
                 marshal = new Control();
                 marshal.CreateControl();
+                // Mono's message loops test whether a dialog has closed only when a real message
+                // arrives, not after an invoked call: the user's input gives one, here the timer.
+                new System.Windows.Forms.Timer { Interval = 50, Enabled = true };
                 started.Set();
                 Application.Run();
             });
@@ -120,7 +123,7 @@ namespace Shipment.Tests
         public void Click(Form dialog, string button)
         {
             On(() => { ((Button)Find(button, dialog)).PerformClick(); return 0; });
-            Wait(() => !dialog.Visible, "closing " + dialog.Name, false);
+            WaitGone(dialog, dialog.Name);
         }
 
         public int Rows(Form dialog, string list)
@@ -157,7 +160,7 @@ namespace Shipment.Tests
         public Form Dialog(string words)
         {
             Form found = null;
-            Wait(() => (found = Dialogs().FirstOrDefault(f => Describe(f).Contains(words))) != null, words, false);
+            Wait(() => (found = Dialogs().LastOrDefault(f => Describe(f).Contains(words))) != null, words, false);
             return found;
         }
 
@@ -168,12 +171,22 @@ namespace Shipment.Tests
         {
             Form box = Dialog(words);
             windowThread.BeginInvoke((MethodInvoker)delegate { box.DialogResult = result; });
-            Wait(() => !box.Visible, "closing " + words, false);
+            WaitGone(box, words);
+        }
+
+        /// <summary>
+        /// Waits until the dialog's loop has ended, so that the code after it has run, or, as Mono
+        /// does when the answer opens the next dialog at once, until a newer one shows over it.
+        /// </summary>
+        private void WaitGone(Form dialog, string what)
+        {
+            Wait(() => !dialog.Modal || Application.OpenForms.Cast<Form>().SkipWhile(f => f != dialog).Skip(1).Any(f => f.Visible),
+                "closing " + what, false);
         }
 
         public void Dispose()
         {
-            if (Form.IsDisposed)
+            if (closed.WaitOne(0))
                 return;
             string[] left = On(() => Dialogs().Select(Describe).ToArray());
             foreach (Form dialog in On(() => Dialogs().ToArray()))
