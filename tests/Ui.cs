@@ -42,6 +42,7 @@ namespace Shipment.Tests
         private const int Timeout = 10000;
         public readonly ShipmentForm Form;
         private readonly ManualResetEvent closed = new ManualResetEvent(false);
+        private readonly System.Collections.Generic.List<Form> seen = new System.Collections.Generic.List<Form>();
 
         private static Control StartWindowThread()
         {
@@ -161,6 +162,7 @@ namespace Shipment.Tests
         {
             Form found = null;
             Wait(() => (found = Dialogs().LastOrDefault(f => Describe(f).Contains(words))) != null, words, false);
+            seen.Add(found);
             return found;
         }
 
@@ -176,16 +178,20 @@ namespace Shipment.Tests
 
         /// <summary>
         /// Waits until the dialog's loop has ended, so that the code after it has run, or, as Mono
-        /// does when the answer opens the next dialog at once, until a newer one shows over it.
+        /// does when the answer opens the next dialog at once, until one that the test has not
+        /// met yet shows over it.
         /// </summary>
         private void WaitGone(Form dialog, string what)
         {
-            Wait(() => !dialog.Modal || Application.OpenForms.Cast<Form>().SkipWhile(f => f != dialog).Skip(1).Any(f => f.Visible),
+            Wait(() => !dialog.Modal || Dialogs().Any(f => f != dialog && !seen.Contains(f)),
                 "closing " + what, false);
         }
 
         public void Dispose()
         {
+            // A closed dialog's loop, and the code after it, ends only at the next message: the
+            // program is closed once they have, as a user's next key would find them.
+            Wait(() => seen.All(d => !d.Modal || d.Visible), "the loops of the closed dialogs", false);
             if (closed.WaitOne(0))
                 return;
             string[] left = On(() => Dialogs().Select(Describe).ToArray());
