@@ -30,17 +30,21 @@ namespace Shipment.Tests
         private static Ui Load(string number)
         {
             Ui ui = new Ui();
-            ui.Type("textBoxInvoiceNumber", number);
-            ui.WaitFor(() => ui.Form.Text.StartsWith("Задание-" + number), "the task " + number);
-            return ui;
+            return ui.Begin(delegate
+            {
+                ui.Type("textBoxInvoiceNumber", number);
+                ui.WaitFor(() => ui.Form.Text.StartsWith("Задание-" + number), "the task " + number);
+            });
         }
 
         private static Ui LoadWithSlots(string number, string code)
         {
             Ui ui = Load(number);
-            ui.WaitFor(() => ui.Find("textBoxCode").Enabled, "the slots");
-            ui.Type("textBoxCode", code);
-            return ui;
+            return ui.Begin(delegate
+            {
+                ui.WaitFor(() => ui.Find("textBoxCode").Enabled, "the slots");
+                ui.Type("textBoxCode", code);
+            });
         }
 
         [Fact]

@@ -80,7 +80,32 @@ namespace Shipment.Tests
                 return form;
             });
             if (signIn)
-                WaitSignedIn();
+                Begin(WaitSignedIn);
+        }
+
+        /// <summary>
+        /// Runs steps taken before a using block owns the window; if one fails, the window is
+        /// closed before the failure goes on, so that the next test starts with none open.
+        /// </summary>
+        public Ui Begin(Action steps)
+        {
+            try
+            {
+                steps();
+            }
+            catch (Exception)
+            {
+                try
+                {
+                    Dispose();
+                }
+                catch (Exception)
+                {
+                    // The first failure is the one reported.
+                }
+                throw;
+            }
+            return this;
         }
 
         public void WaitSignedIn()
@@ -189,17 +214,20 @@ namespace Shipment.Tests
 
         public void Dispose()
         {
+            Form[] open = On(() => Dialogs().ToArray());
+            string[] left = On(() => open.Select(Describe).ToArray());
+            foreach (Form dialog in open)
+                On(() => dialog.DialogResult = DialogResult.Cancel);
+            seen.AddRange(open);
             // A closed dialog's loop, and the code after it, ends only at the next message: the
             // program is closed once they have, as a user's next key would find them.
-            Wait(() => seen.All(d => !d.Modal || d.Visible), "the loops of the closed dialogs", false);
-            if (closed.WaitOne(0))
-                return;
-            string[] left = On(() => Dialogs().Select(Describe).ToArray());
-            foreach (Form dialog in On(() => Dialogs().ToArray()))
-                On(() => dialog.DialogResult = DialogResult.Cancel);
-            windowThread.BeginInvoke((MethodInvoker)delegate { Form.Close(); });
-            Answer("Вы действительно желаете выйти?", DialogResult.Yes);
-            WaitClosed();
+            Wait(() => seen.All(d => !d.Modal), "the loops of the closed dialogs", false);
+            if (!closed.WaitOne(0))
+            {
+                windowThread.BeginInvoke((MethodInvoker)delegate { Form.Close(); });
+                Answer("Вы действительно желаете выйти?", DialogResult.Yes);
+                WaitClosed();
+            }
             Assert.True(left.Length == 0, "dialogs left open: " + string.Join(" | ", left));
         }
 
