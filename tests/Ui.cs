@@ -53,9 +53,6 @@ namespace Shipment.Tests
             {
                 marshal = new Control();
                 marshal.CreateControl();
-                // Mono's message loops test whether a dialog has closed only when a real message
-                // arrives, not after an invoked call: the user's input gives one, here the timer.
-                new System.Windows.Forms.Timer { Interval = 50, Enabled = true };
                 started.Set();
                 Application.Run();
             });
@@ -219,8 +216,8 @@ namespace Shipment.Tests
             foreach (Form dialog in open)
                 On(() => dialog.DialogResult = DialogResult.Cancel);
             seen.AddRange(open);
-            // A closed dialog's loop, and the code after it, ends only at the next message: the
-            // program is closed once they have, as a user's next key would find them.
+            // The code after a closed dialog may not have run yet: the program is closed once the
+            // loops of all the dialogs have ended, as a user's next key would find them.
             Wait(() => seen.All(d => !d.Modal), "the loops of the closed dialogs", false);
             if (!closed.WaitOne(0))
             {
