@@ -965,7 +965,10 @@ namespace Shipment
                 case RESULT.BadOfferingCode:
                     if (DialogResult.Yes == MessageBox.Show("Выполнить отгрузку?", "Подтверждение...",
                         MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button1))
-                        Ship();
+                    {
+                        currentTask = response.Tasks[0];
+                        SendShipRequest();
+                    }
                     break;
 
                 case RESULT.Error:
