@@ -1106,8 +1106,7 @@ namespace Shipment
 
         private void ReceiveTaskList(Response response)
         {
-            RESULT result = response.Result;
-            switch (result)
+            switch (response.Result)
             {
                 case RESULT.Success:
                     if (taskListWindow == null)
@@ -1189,8 +1188,7 @@ namespace Shipment
 
         private void ReceivePreviewOffering(Response response)
         {
-            RESULT result = response.Result;
-            switch (result)
+            switch (response.Result)
             {
                 case RESULT.Success:
                     Utils.Beep(BeepType.Success);
@@ -1458,8 +1456,7 @@ namespace Shipment
 
         private void ReceiveShip(Response response)
         {
-            RESULT result = response.Result;
-            switch (result)
+            switch (response.Result)
             {
                 case RESULT.Success:
                     Utils.Beep(BeepType.Success);
