@@ -352,7 +352,7 @@ namespace Shipment
                 else
                 {
                     ScanNotifyHandler = new Barcode2.OnScanHandler(OnScanNotify);
-                    ScanAPI.AttachScanNotify(new Barcode2.OnScanHandler(OnScanNotify));
+                    ScanAPI.AttachScanNotify(ScanNotifyHandler);
 
                     StatusNotifyHandler = new Barcode2.OnStatusHandler(OnStatusNotify);
                     ScanAPI.AttachStatusNotify(StatusNotifyHandler);
@@ -1658,8 +1658,6 @@ namespace Shipment
 
         private void TerminateScaner()
         {
-            // The scan handler is detached here through ScanNotifyHandler. It was attached with a
-            // separate delegate instance.
             ScanAPI.DetachScanNotify(ScanNotifyHandler);
             ScanAPI.DetachStatusNotify(StatusNotifyHandler);
             ScanAPI.TerminateBarcode(); 
