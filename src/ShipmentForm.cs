@@ -644,7 +644,7 @@ namespace Shipment
 
         //Отправка сообщения серверу с логином и паролем
         #region Login, Credentials
-        private void lf_Login(string login, string password)
+        private void loginCredentialsForm_Login(string login, string password)
         {
             SendCredentials();
         }
@@ -657,7 +657,7 @@ namespace Shipment
             {
                 attempts--;
                 CredentialsForm loginCredentialsForm = new CredentialsForm();
-                loginCredentialsForm.Login += new CredentialsForm.LoginEventHandler(lf_Login);
+                loginCredentialsForm.Login += new CredentialsForm.LoginEventHandler(loginCredentialsForm_Login);
                 loginCredentialsForm.ShowDialog();
             }
             else
