@@ -804,10 +804,10 @@ namespace Shipment
                         // The server message may hold two parts separated by '@'. The first part
                         // goes to the description label. The second part, if present and
                         // non-empty, is shown in a message box.
-                        string[] mess = response.Message.Split('@');
-                        Utils.SetControlText(labelDescription, mess[0] + "\n" + response.Slots[0].Code);
-                        if (mess != null && mess.Length > 1 && !string.IsNullOrEmpty(mess[1]))
-                            MessageBox.Show(mess[1]);
+                        string[] messageParts = response.Message.Split('@');
+                        Utils.SetControlText(labelDescription, messageParts[0] + "\n" + response.Slots[0].Code);
+                        if (messageParts != null && messageParts.Length > 1 && !string.IsNullOrEmpty(messageParts[1]))
+                            MessageBox.Show(messageParts[1]);
                         Utils.SetControlText(textBoxCode, "");
                         Utils.SetControlText(textBoxQuantity, "1");
                         Utils.SetControlText(labelOffering, "");
@@ -834,10 +834,10 @@ namespace Shipment
                             Utils.SetControlText(statusBar, "На сумму" + " :: " + currentTask.OnSlotAmount.ToString());
                         }
 
-                        string[] mess = response.Message.Split('@');
-                        Utils.SetControlText(labelDescription, mess[0]);
-                        if (mess != null && mess.Length > 1 && !string.IsNullOrEmpty(mess[1]))
-                            MessageBox.Show(mess[1]);
+                        string[] messageParts = response.Message.Split('@');
+                        Utils.SetControlText(labelDescription, messageParts[0]);
+                        if (messageParts != null && messageParts.Length > 1 && !string.IsNullOrEmpty(messageParts[1]))
+                            MessageBox.Show(messageParts[1]);
                         Utils.SetControlText(textBoxCode, "");
                         Utils.SetControlText(textBoxQuantity, "1");
                         Utils.SetControlText(labelOffering, "");
